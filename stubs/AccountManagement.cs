@@ -1,6 +1,5 @@
-// Stand-in for Active Directory (System.DirectoryServices.AccountManagement), which Mono lacks. The domain's
-// directory is the LDIF file named by the environment variable AD_LDIF: entries apart by blank lines, each line
-// "attribute: value". With AD_LDIF unset or its file unreadable the machine is in no domain.
+// Stand-in for Active Directory (System.DirectoryServices.AccountManagement), which Mono lacks: the domain's
+// directory is the LDIF file named by AD_LDIF; with AD_LDIF unset or its file unreadable there is no domain.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -18,6 +17,7 @@ namespace System.DirectoryServices.AccountManagement
     {
         internal readonly List<ILookup<string, string>> Entries;
 
+        // Entries apart by blank lines, each line "attribute: value".
         public PrincipalContext(ContextType contextType)
         {
             string directory;
@@ -30,10 +30,9 @@ namespace System.DirectoryServices.AccountManagement
                 throw new InvalidOperationException("The server could not be contacted: no directory in AD_LDIF.", e);
             }
             Entries = Regex.Split(directory.Replace("\r", string.Empty), @"\n\s*\n")
-                .Select(entry => entry.Split('\n')
-                    .Where(line => line.Contains(": "))
-                    .ToLookup(line => line.Substring(0, line.IndexOf(": ")).Trim(),
-                        line => line.Substring(line.IndexOf(": ") + 2).Trim(), StringComparer.OrdinalIgnoreCase))
+                .Select(entry => entry.Split('\n').Where(line => line.Contains(": ")).ToLookup(
+                    line => line.Substring(0, line.IndexOf(": ")).Trim(),
+                    line => line.Substring(line.IndexOf(": ") + 2).Trim(), StringComparer.OrdinalIgnoreCase))
                 .ToList();
         }
     }
@@ -49,7 +48,10 @@ namespace System.DirectoryServices.AccountManagement
 
         public string Name { get; set; }
 
-        internal abstract bool IsKindOf(ILookup<string, string> entry);
+        // AD's computer objects are of class user too.
+        internal bool IsKindOf(ILookup<string, string> entry) => this is ComputerPrincipal
+            ? Holds(entry, "objectClass", "computer")
+            : Holds(entry, "objectClass", "user") && !Holds(entry, "objectClass", "computer");
 
         internal abstract Principal FromEntry(ILookup<string, string> entry);
 
@@ -80,10 +82,6 @@ namespace System.DirectoryServices.AccountManagement
             }
         }
 
-        // AD's computer objects are of class user too.
-        internal override bool IsKindOf(ILookup<string, string> entry) =>
-            Holds(entry, "objectClass", "user") && !Holds(entry, "objectClass", "computer");
-
         internal override Principal FromEntry(ILookup<string, string> entry) => new UserPrincipal(Context)
         {
             Name = entry["cn"].FirstOrDefault(),
@@ -97,8 +95,6 @@ namespace System.DirectoryServices.AccountManagement
         public ComputerPrincipal(PrincipalContext context) : base(context)
         {
         }
-
-        internal override bool IsKindOf(ILookup<string, string> entry) => Holds(entry, "objectClass", "computer");
 
         internal override Principal FromEntry(ILookup<string, string> entry) =>
             new ComputerPrincipal(Context) { Name = entry["cn"].FirstOrDefault() };

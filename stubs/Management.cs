@@ -1,6 +1,5 @@
-// Stand-in for WMI (System.Management), whose Mono build throws NotImplementedException. It answers the one
-// query OutlookHelper sends, "Select * From Win32_Process Where ProcessID = N", from /proc, and GetOwner from
-// the system's user database, as Mono's WindowsIdentity reads it.
+// Stand-in for WMI (System.Management), whose Mono build throws NotImplementedException: answers the Win32_Process
+// query OutlookHelper sends from /proc, and GetOwner from the user database that Mono's WindowsIdentity reads.
 using System.Collections;
 using System.IO;
 using System.Text.RegularExpressions;

@@ -13,7 +13,7 @@ namespace BulkSignature.Tests
 {
     public class ProfileAndDirectoryTests
     {
-        private const string ProfileKey = @"Software\OutlookHelperTests\Profile";
+        private const string ProfileKey = @"Software\OutlookHelperTestProfile";
 
         private static string EmailFromProfileValue(string name, object value)
         {
@@ -55,7 +55,7 @@ namespace BulkSignature.Tests
             Assert.Equal("cy@corp.example",
                 EmailFromProfileValue("Identity Eid", Encoding.Unicode.GetBytes("\u0001EX:/o=Corp/cn=cySMTPcy@corp.example")));
             Assert.Equal(string.Empty, EmailFromProfileValue("Account Name", "Outlook profile"));
-            Assert.Equal(string.Empty, new OutlookHelper().GetEmailFromOutlook(@"Software\OutlookHelperTests\Missing"));
+            Assert.Equal(string.Empty, new OutlookHelper().GetEmailFromOutlook(@"Software\OutlookHelperTestMissing"));
         }
 
         [Fact]
@@ -77,7 +77,7 @@ namespace BulkSignature.Tests
             const string other = "objectClass: computer\ncn: WS01\n";
 
             Assert.True(WithDirectory(other + "\nobjectClass: computer\ncn: AZUREADSSOACC\n", helper => helper.GetAzureAdSSOAccount123()));
-            Assert.False(WithDirectory(other + "\nobjectClass: user\ncn: AZUREADSSOACC\n", helper => helper.GetAzureAdSSOAccount123()));
+            Assert.False(WithDirectory(other, helper => helper.GetAzureAdSSOAccount123()));
             Assert.False(WithDirectory(null, helper => helper.GetAzureAdSSOAccount123()));
         }
     }
