@@ -246,14 +246,16 @@ namespace BulkSignature
             {
                 // Throws when the machine is not in a domain or the domain cannot be reached; that
                 // is reported as no account.
-                PrincipalContext domainContext = new PrincipalContext(ContextType.Domain);
-                var computer = new ComputerPrincipal(domainContext)
+                using (PrincipalContext domainContext = new PrincipalContext(ContextType.Domain))
+                using (var computer = new ComputerPrincipal(domainContext)
                 {
                     Name = SSO_COMPUTER_NAME
-                };
-
-                PrincipalSearcher userSearchObject = new PrincipalSearcher(computer);
-                adSearchResult = userSearchObject.FindOne();
+                })
+                using (PrincipalSearcher userSearchObject = new PrincipalSearcher(computer))
+                {
+                    adSearchResult = userSearchObject.FindOne();
+                    adSearchResult?.Dispose();
+                }
             }
             catch
             {

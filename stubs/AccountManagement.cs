@@ -13,7 +13,8 @@ namespace System.DirectoryServices.AccountManagement
         Domain = 1
     }
 
-    public class PrincipalContext
+    // Dispose: the stand-in holds no connection to release.
+    public class PrincipalContext : IDisposable
     {
         internal readonly List<ILookup<string, string>> Entries;
 
@@ -35,9 +36,13 @@ namespace System.DirectoryServices.AccountManagement
                     line => line.Substring(line.IndexOf(": ") + 2).Trim(), StringComparer.OrdinalIgnoreCase))
                 .ToList();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public abstract class Principal
+    public abstract class Principal : IDisposable
     {
         internal readonly PrincipalContext Context;
 
@@ -54,6 +59,10 @@ namespace System.DirectoryServices.AccountManagement
             : Holds(entry, "objectClass", "user") && !Holds(entry, "objectClass", "computer");
 
         internal abstract Principal FromEntry(ILookup<string, string> entry);
+
+        public void Dispose()
+        {
+        }
 
         internal static bool Holds(ILookup<string, string> entry, string attribute, string value) =>
             entry[attribute].Contains(value, StringComparer.OrdinalIgnoreCase);
@@ -100,7 +109,7 @@ namespace System.DirectoryServices.AccountManagement
             new ComputerPrincipal(Context) { Name = entry["cn"].FirstOrDefault() };
     }
 
-    public class PrincipalSearcher
+    public class PrincipalSearcher : IDisposable
     {
         private readonly Principal queryFilter;
 
@@ -115,6 +124,10 @@ namespace System.DirectoryServices.AccountManagement
             var entry = queryFilter.Context.Entries.FirstOrDefault(e =>
                 queryFilter.IsKindOf(e) && Principal.Holds(e, "cn", queryFilter.Name));
             return entry == null ? null : queryFilter.FromEntry(entry);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
