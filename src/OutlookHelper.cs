@@ -65,23 +65,23 @@ namespace BulkSignature
         private IntPtr GetOutlookMainWindowHandle()
         {
             StringBuilder strTitle = new StringBuilder(1024);
-            IntPtr mainWindowHanlde = FindWindow("rctrl_renwnd32", null);
-            int nTitleLength = GetWindowText(mainWindowHanlde, strTitle, strTitle.Capacity);
+            IntPtr mainWindowHandle = FindWindow("rctrl_renwnd32", null);
+            int nTitleLength = GetWindowText(mainWindowHandle, strTitle, strTitle.Capacity);
             // Walks every top-level window of this class until one has a title ending in an
             // Outlook caption; FindWindowEx with a null parent continues after the previous
             // handle.
             while (!strTitle.ToString().Contains("- Microsoft Outlook") && !strTitle.ToString().Contains("- Outlook"))
             {
-                mainWindowHanlde = FindWindowEx(IntPtr.Zero, mainWindowHanlde, "rctrl_renwnd32", null);
-                nTitleLength = GetWindowText(mainWindowHanlde, strTitle, strTitle.Capacity);
+                mainWindowHandle = FindWindowEx(IntPtr.Zero, mainWindowHandle, "rctrl_renwnd32", null);
+                nTitleLength = GetWindowText(mainWindowHandle, strTitle, strTitle.Capacity);
                 // Checked after GetWindowText so the loop ends once enumeration runs out; a zero
                 // handle is returned and means no main window was found.
-                if (mainWindowHanlde == IntPtr.Zero)
+                if (mainWindowHandle == IntPtr.Zero)
                 {
                     break;
                 }
             }
-            return mainWindowHanlde;
+            return mainWindowHandle;
         }
 
         private string GetOutlookExePath()
@@ -115,11 +115,11 @@ namespace BulkSignature
             return exePath;
         }
 
-        private string DecodeEntityEidBytesToString(byte[] tab)
+        private string DecodeEntityEidBytesToString(byte[] bytes)
         {
             // Null bytes are stripped so that UTF-16 text read with the ANSI code page comes out
             // as plain characters, e.g. "a\0b\0" becomes "ab".
-            var str = Encoding.Default.GetString(tab);
+            var str = Encoding.Default.GetString(bytes);
             return !string.IsNullOrEmpty(str) 
                 ? str.Replace(NULL_CHAR, string.Empty) 
                 : string.Empty;
@@ -163,12 +163,12 @@ namespace BulkSignature
 
             //Get outlook processes
             var   outlookProcesses = Process.GetProcessesByName(OUTLOOK_PROCESS_NAME);
-            const int timeDelay = 10;
+            const int maxAttempts = 10;
             var processCount = outlookProcesses.Length;
 
             foreach(var process in outlookProcesses)
             {
-                int timeItAttempts = 0;
+                int attempts = 0;
                 string user = GetProcessOwner(process.Id);
                 if (user == WindowsIdentity.GetCurrent().Name)
                 {
@@ -177,9 +177,9 @@ namespace BulkSignature
                     SendMessage(windowHandle, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                     // Waits up to 10 polls of 250 ms, about 2.5 seconds, per process before giving
                     // up on it.
-                    while (!(process.HasExited) && timeItAttempts < timeDelay)
+                    while (!(process.HasExited) && attempts < maxAttempts)
                     {
-                        timeItAttempts++;
+                        attempts++;
                         Thread.Sleep(250);
                     } 
                     // Overwritten per matching process, so only the last owned process decides the
@@ -251,9 +251,9 @@ namespace BulkSignature
                 {
                     Name = SSO_COMPUTER_NAME
                 })
-                using (PrincipalSearcher userSearchObject = new PrincipalSearcher(computer))
+                using (PrincipalSearcher searcher = new PrincipalSearcher(computer))
                 {
-                    adSearchResult = userSearchObject.FindOne();
+                    adSearchResult = searcher.FindOne();
                     adSearchResult?.Dispose();
                 }
             }
