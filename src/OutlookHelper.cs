@@ -66,14 +66,14 @@ namespace BulkSignature
         {
             StringBuilder strTitle = new StringBuilder(1024);
             IntPtr mainWindowHandle = FindWindow("rctrl_renwnd32", null);
-            int nTitleLength = GetWindowText(mainWindowHandle, strTitle, strTitle.Capacity);
+            GetWindowText(mainWindowHandle, strTitle, strTitle.Capacity);
             // Walks every top-level window of this class until one has a title ending in an
             // Outlook caption; FindWindowEx with a null parent continues after the previous
             // handle.
             while (!strTitle.ToString().Contains("- Microsoft Outlook") && !strTitle.ToString().Contains("- Outlook"))
             {
                 mainWindowHandle = FindWindowEx(IntPtr.Zero, mainWindowHandle, "rctrl_renwnd32", null);
-                nTitleLength = GetWindowText(mainWindowHandle, strTitle, strTitle.Capacity);
+                GetWindowText(mainWindowHandle, strTitle, strTitle.Capacity);
                 // Checked after GetWindowText so the loop ends once enumeration runs out; a zero
                 // handle is returned and means no main window was found.
                 if (mainWindowHandle == IntPtr.Zero)
@@ -132,7 +132,7 @@ namespace BulkSignature
             // absent.
             var index = str.IndexOf(SMTP, StringComparison.Ordinal);
             return index != -1 
-                ? str.Substring(str.IndexOf(SMTP, StringComparison.Ordinal) + SMTP.Length) 
+                ? str.Substring(index + SMTP.Length) 
                 : string.Empty;
         }
 
